@@ -40,7 +40,7 @@ namespace Link5DatabaseUpgrade
             return localcsBuilder.ToString();
         }
 
-        public static (List<TValue1>, List<TValue2>) MatchDictionaryValues<TKey,TValue1,TValue2>(Dictionary<TKey, TValue1> dict1, Dictionary<TKey, TValue2> dict2)
+        public static (List<TValue1> matchedKeys, List<TValue2> matchedValues) MatchDictionaryValues<TKey,TValue1,TValue2>(Dictionary<TKey, TValue1> dict1, Dictionary<TKey, TValue2> dict2)
         {
             if(dict1 == null || dict2 == null) 
             { 

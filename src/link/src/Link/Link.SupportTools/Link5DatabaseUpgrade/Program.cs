@@ -155,6 +155,11 @@ namespace Link5DatabaseUpgrade
         public static Version v5_0_0 = new(5, 0, 0, 270);
     }
 
+    public enum ExitCode
+    {
+        InvalidArguments = 2
+    }
+
     public class TableData
     {
         public string TableName;
