@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using FirebirdSql.Data.FirebirdClient;
@@ -152,6 +153,16 @@ namespace Link5DatabaseUpgrade.Tests
             Assert.Equal("NULL", Helper.FormatFbValue(null));
             Assert.Equal("NULL", Helper.FormatFbValue(DBNull.Value));
             Assert.Equal("'2024-03-05 14:07:09'", Helper.FormatFbValue(new DateTime(2024, 3, 5, 14, 7, 9)));
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("fi-FI"); // time separator "."
+                Assert.Equal("'2024-03-05 14:07:09'", Helper.FormatFbValue(new DateTime(2024, 3, 5, 14, 7, 9)));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
             Assert.Equal("1.5", Helper.FormatFbValue(1.5));
             Assert.Equal("1", Helper.FormatFbValue(true));
         }

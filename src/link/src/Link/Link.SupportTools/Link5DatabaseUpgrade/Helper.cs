@@ -98,7 +98,7 @@ namespace Link5DatabaseUpgrade
                 case string text:
                     return "'" + text.Replace("'", "''") + "'";
                 case DateTime date:
-                    return $"'{date:yyyy-MM-dd HH:mm:ss}'";
+                    return "'" + date.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "'";
                 case bool flag:
                     return flag ? "1" : "0";
                 case IFormattable formattable:

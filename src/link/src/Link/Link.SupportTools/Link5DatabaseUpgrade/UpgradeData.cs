@@ -44,7 +44,7 @@ namespace Link5DatabaseUpgrade
             string FBVersion = RunSqlQuery(_sourceConnectionString, getFBVersionQuery)[0];
             Version FBVer = new Version(FBVersion);
 
-            string getLinkVersionQuery = $"SELECT DISTINCT C_62_F1 from C_62 ORDER BY PKEY DESC;";
+            string getLinkVersionQuery = $"SELECT C_62_F1 from C_62 ORDER BY PKEY DESC;";
             string getLinkVersion = RunSqlQuery(_sourceConnectionString, getLinkVersionQuery)[0];
             Version LinkVer = new Version(getLinkVersion);
 
@@ -361,7 +361,8 @@ namespace Link5DatabaseUpgrade
                                 $@"
                                 SELECT FIRST @BatchSize SKIP @Offset 
                                 {String.Join(", ", sourceColumnNames)} 
-                                FROM {src.TableName}";
+                                FROM {src.TableName}
+                                ORDER BY RDB$DB_KEY";
 
                             string insertQuery =
                                 $@"
