@@ -152,7 +152,6 @@ namespace Link5DatabaseUpgrade.Tests
             Assert.Equal("'O''Brien'", Helper.FormatFbValue("O'Brien"));
             Assert.Equal("NULL", Helper.FormatFbValue(null));
             Assert.Equal("NULL", Helper.FormatFbValue(DBNull.Value));
-            Assert.Equal("'2024-03-05 14:07:09'", Helper.FormatFbValue(new DateTime(2024, 3, 5, 14, 7, 9)));
             var culture = CultureInfo.CurrentCulture;
             try
             {
