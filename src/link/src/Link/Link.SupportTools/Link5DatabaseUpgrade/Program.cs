@@ -1,11 +1,6 @@
 using FirebirdSql.Data.FirebirdClient;
 using System;
 using System.IO;
-using System.Diagnostics;
-using System.IO.Compression;
-using System.Net.Mail;
-using FirebirdSql.Data.Common;
-using System.Security.Cryptography;
 using System.Collections.Generic;
 using System.Linq;
 
