@@ -25,7 +25,7 @@ namespace Link5DatabaseUpgrade
         {
 
 
-            var localcsBuilder = new FbConnectionStringBuilder
+            var connectionStringBuilder = new FbConnectionStringBuilder
             {
                 ServerType = serverType,
                 DataSource = dataSource,
@@ -37,10 +37,10 @@ namespace Link5DatabaseUpgrade
                 Charset = "UTF8"
             };
 
-            return localcsBuilder.ToString();
+            return connectionStringBuilder.ToString();
         }
 
-        public static (List<TValue1> matchedKeys, List<TValue2> matchedValues) MatchDictionaryValues<TKey,TValue1,TValue2>(Dictionary<TKey, TValue1> dict1, Dictionary<TKey, TValue2> dict2)
+        public static (List<TValue1> values1, List<TValue2> values2) MatchDictionaryValues<TKey,TValue1,TValue2>(Dictionary<TKey, TValue1> dict1, Dictionary<TKey, TValue2> dict2)
         {
             if(dict1 == null || dict2 == null) 
             { 

@@ -95,11 +95,11 @@ namespace Link5DatabaseUpgrade
                 File.Copy(newDBpath, targetCopyPath, true);
 
                 //------------ Get database connection strings -----------//
-                string localSvrConnectionString = Helper.GetConnectionString(currentDBPath, FbServerType.Default, clientLibrary: "fbembed", user: dbuser, password: dbpass);
-                string fbSvrConnectionString = Helper.GetConnectionString(targetCopyPath, FbServerType.Embedded, clientLibrary: "fbclient", user: dbuser, password: dbpass);
+                string sourceConnectionString = Helper.GetConnectionString(currentDBPath, FbServerType.Default, clientLibrary: "fbembed", user: dbuser, password: dbpass);
+                string targetConnectionString = Helper.GetConnectionString(targetCopyPath, FbServerType.Embedded, clientLibrary: "fbclient", user: dbuser, password: dbpass);
 
                 //------------ Create upgrade program object -------------//
-                var upgradeBuilder = new UpgradeData(localSvrConnectionString, fbSvrConnectionString, logger, tempDir);
+                var upgradeBuilder = new UpgradeData(sourceConnectionString, targetConnectionString, logger, tempDir);
 
                 //---------------- Migrate the data to FB3 ---------------//
                 int retval = upgradeBuilder.MigrateAllTables(ignoreLinkVersion);

@@ -353,8 +353,8 @@ namespace Link5DatabaseUpgrade
                             TableData dst = targetTable;
 
                             var convertedColumnNames = Helper.MatchDictionaryValues(src.ColumnData, dst.ColumnData);
-                            var sourceColumnNames = convertedColumnNames.matchedKeys;
-                            var targetColumnNames = convertedColumnNames.matchedValues;
+                            var sourceColumnNames = convertedColumnNames.values1;
+                            var targetColumnNames = convertedColumnNames.values2;
 
                             // Adjusted SQL statements to include parameters
                             string selectQuery =
