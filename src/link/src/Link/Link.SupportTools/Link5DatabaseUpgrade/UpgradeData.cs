@@ -45,8 +45,8 @@ namespace Link5DatabaseUpgrade
             Version FBVer = new Version(FBVersion);
 
             string getLinkVersionQuery = $"SELECT C_62_F1 from C_62 ORDER BY PKEY DESC;";
-            string getLinkVersion = RunSqlQuery(_sourceConnectionString, getLinkVersionQuery)[0];
-            Version LinkVer = new Version(getLinkVersion);
+            string installedLinkVersion = RunSqlQuery(_sourceConnectionString, getLinkVersionQuery)[0];
+            Version LinkVer = new Version(installedLinkVersion);
 
             if (FBVer < FirebirdVersion.v2_5_0)
             {
@@ -56,7 +56,7 @@ namespace Link5DatabaseUpgrade
             if (LinkVer < LinkVersion.v4_0_7 && !ignoreLinkVersion)
             {
                 throw new NotSupportedException(
-                    $"Installed Link version is v{getLinkVersion}, upgrade to v4.0.7 or higher prior to running Link 5 Upgrade.");
+                    $"Installed Link version is v{installedLinkVersion}, upgrade to v4.0.7 or higher prior to running Link 5 Upgrade.");
             }
             // if LinkVersion returns greater than or equal to 5.0.0, don't need to upgrade, return
             if (LinkVer >= LinkVersion.v5_0_0)
@@ -162,11 +162,11 @@ namespace Link5DatabaseUpgrade
                     if (attempt == 2)
                     {
                         throw new Exception(
-                            $"Attempt {attempt + 1} to run {"query"} query failed, aborting.\nException: {ex.Message}");
+                            $"Attempt {attempt + 1} to run query query failed, aborting.\nException: {ex.Message}");
                     }
 
                     _logger.LogInfo(
-                        $"Attempt {attempt + 1} to run {"query"} query failed, trying again in 10s.\nException: {ex.Message}");
+                        $"Attempt {attempt + 1} to run query query failed, trying again in 10s.\nException: {ex.Message}");
                     Thread.Sleep(10000);
                 }
             }
@@ -356,7 +356,6 @@ namespace Link5DatabaseUpgrade
                             var sourceColumnNames = convertedColumnNames.values1;
                             var targetColumnNames = convertedColumnNames.values2;
 
-                            // Adjusted SQL statements to include parameters
                             string selectQuery =
                                 $@"
                                 SELECT FIRST @BatchSize SKIP @Offset 
@@ -456,8 +455,8 @@ namespace Link5DatabaseUpgrade
                         _logger.LogInfo("Detected database shutdown. In 10s, cleaning target table and trying again with 1 connection");
                         Thread.Sleep(10000);
 
-                        var query2 = "DELETE FROM " + targetTable.TableName + ";";
-                        RunSqlQuery(_targetConnectionString, query2);
+                        var deleteQuery = "DELETE FROM " + targetTable.TableName + ";";
+                        RunSqlQuery(_targetConnectionString, deleteQuery);
                         MAX_CONN_COUNT = 1;
 
                         continue;
