@@ -349,10 +349,7 @@ namespace Link5DatabaseUpgrade
                     {
                         try
                         {
-                            TableData src = sourceTable;
-                            TableData dst = targetTable;
-
-                            var convertedColumnNames = Helper.MatchDictionaryValues(src.ColumnData, dst.ColumnData);
+                            var convertedColumnNames = Helper.MatchDictionaryValues(sourceTable.ColumnData, targetTable.ColumnData);
                             var sourceColumnNames = convertedColumnNames.values1;
                             var targetColumnNames = convertedColumnNames.values2;
 
@@ -360,12 +357,12 @@ namespace Link5DatabaseUpgrade
                                 $@"
                                 SELECT FIRST @BatchSize SKIP @Offset 
                                 {String.Join(", ", sourceColumnNames)} 
-                                FROM {src.TableName}
+                                FROM {sourceTable.TableName}
                                 ORDER BY RDB$DB_KEY";
 
                             string insertQuery =
                                 $@"
-                                INSERT INTO {dst.TableName} 
+                                INSERT INTO {targetTable.TableName} 
                                 ({string.Join(", ", targetColumnNames)}) 
                                 VALUES 
                                 ({string.Join(", ", sourceColumnNames.Select(c => "@" + c))})";
@@ -375,9 +372,6 @@ namespace Link5DatabaseUpgrade
                             srcFb.Open();
                             dstFb.Open();
 
-                            var batchSize = BATCH_SIZE;
-                            var batches = batchCount;
-
                             for (var batchNum = connIndex * batchEach; batchNum < connIndex * batchEach + batchEach; batchNum++)
                             {
                                 if (exceptionHappened)
@@ -385,18 +379,18 @@ namespace Link5DatabaseUpgrade
 
                                 try
                                 {
-                                    if (batchNum + 1 > batches)
+                                    if (batchNum + 1 > batchCount)
                                         break;
-                                    long offset = batchNum * batchSize;
+                                    long offset = batchNum * BATCH_SIZE;
 
                                     for (int attempt = 0; attempt < 3; attempt++)
                                     {
                                         try
                                         {
                                             MigrateBatch_SingleInserts(
-                                                src, dst, sourceColumnNames, targetColumnNames,
-                                                offset, batchSize, srcFb, dstFb, selectQuery, insertQuery);
-                                            _logger.LogInfo($"Completed batch {batchNum + 1}/{batches} for {src.TableName}");
+                                                sourceTable, targetTable, sourceColumnNames, targetColumnNames,
+                                                offset, BATCH_SIZE, srcFb, dstFb, selectQuery, insertQuery);
+                                            _logger.LogInfo($"Completed batch {batchNum + 1}/{batchCount} for {sourceTable.TableName}");
                                             break;
                                         }
                                         catch (Exception ex)
@@ -422,12 +416,12 @@ namespace Link5DatabaseUpgrade
                                         }
                                     }
 
-                                    if (batchNum + 1 == batches)
+                                    if (batchNum + 1 == batchCount)
                                         break;
                                 }
                                 catch
                                 {
-                                    _logger.LogError($"Error in batch {batchNum + 1} for {src.TableName}");
+                                    _logger.LogError($"Error in batch {batchNum + 1} for {sourceTable.TableName}");
                                     throw;
                                 }
                             }
