@@ -40,11 +40,11 @@ namespace Link5DatabaseUpgrade
 
         public int MigrateAllTables(bool ignoreLinkVersion)
         {
-            string getFBVersionQuery = $"SELECT RDB$GET_CONTEXT('SYSTEM', 'ENGINE_VERSION') as ENGINE_VERSION FROM RDB$DATABASE;";
+            string getFBVersionQuery = "SELECT RDB$GET_CONTEXT('SYSTEM', 'ENGINE_VERSION') as ENGINE_VERSION FROM RDB$DATABASE;";
             string FBVersion = RunSqlQuery(_sourceConnectionString, getFBVersionQuery)[0];
             Version FBVer = new Version(FBVersion);
 
-            string getLinkVersionQuery = $"SELECT C_62_F1 from C_62 ORDER BY PKEY DESC;";
+            string getLinkVersionQuery = "SELECT C_62_F1 from C_62 ORDER BY PKEY DESC;";
             string installedLinkVersion = RunSqlQuery(_sourceConnectionString, getLinkVersionQuery)[0];
             Version LinkVer = new Version(installedLinkVersion);
 
@@ -268,7 +268,7 @@ namespace Link5DatabaseUpgrade
                 }
             }
 
-            throw new Exception($"Could not extract table metadata, aborting.");
+            throw new Exception("Could not extract table metadata, aborting.");
         }
 
         private static void GetColumnsForTables(ref FbConnection con, ref List<TableData> tables)
@@ -459,8 +459,6 @@ namespace Link5DatabaseUpgrade
                         throw;
                 }
             }
-
-            return;
         }
 
         private void MigrateBatch_SingleInserts(TableData sourceTable, TableData targetTable, List<string> sourceColumns, List<string> targetColumns, long offset,
@@ -653,7 +651,7 @@ namespace Link5DatabaseUpgrade
                 }
             }
 
-            throw new Exception($"Could not get table row count");
+            throw new Exception("Could not get table row count");
         }
     }
 }
